@@ -135,6 +135,7 @@ namespace Lime.Notifications.MyDeliveryProtocol
             catch (Exception ex)
             {
                 failureException = ex;
+                successfulDelivery = false;
             }
             finally
             {

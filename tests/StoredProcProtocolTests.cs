@@ -65,6 +65,7 @@ public class StoredProcProtocolTests
         Deliver(out NotificationStatus[] statuses, "Message=Disk full", new string('a', 129) + "=x");
 
         Assert.Equal(2, statuses.Length);
+        Assert.All(statuses, s => Assert.False(s.SuccessfulDelivery));
         Assert.All(statuses, s => Assert.Contains("exceeds the limit of 128 characters", s.FailureDescription));
         Assert.All(statuses, s => Assert.Equal("body", s.FailureData));
     }
