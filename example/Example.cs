@@ -12,7 +12,7 @@ public static class Example
     {
         StringDictionary channelArgs = new StringDictionary();
         foreach (string arg in args)
-            channelArgs[arg.Substring(0, arg.IndexOf('='))] = arg.Substring(arg.IndexOf('=') + 1);
+            channelArgs[arg.Split('=', 2)[0]] = arg.Split('=', 2)[1];
 
         string body = Console.In.ReadToEnd();
         string[] lines = body.Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -21,7 +21,7 @@ public static class Example
         {
             notifications[i] = new NotificationHeaders { NotificationState = i + 1, ProtocolFields = new StringDictionary() };
             foreach (string field in lines[i].Trim().Split(';', StringSplitOptions.RemoveEmptyEntries))
-                notifications[i].ProtocolFields[field.Substring(0, field.IndexOf('='))] = field.Substring(field.IndexOf('=') + 1);
+                notifications[i].ProtocolFields[field.Split('=', 2)[0]] = field.Split('=', 2)[1];
         }
 
         StoredProcProtocol protocol = new StoredProcProtocol();
