@@ -40,13 +40,11 @@ namespace Microsoft.SqlServer.NotificationServices
             SuccessfulDelivery = successfulDelivery;
             FailureDescription = failureDescription;
             FailureData = failureData;
-            StatusReportTimestamp = statusReportTimestamp;
         }
 
         public object NotificationState { get; }
         public bool SuccessfulDelivery { get; }
         public string FailureDescription { get; }
         public string FailureData { get; }
-        public DateTime StatusReportTimestamp { get; }
     }
 }
